@@ -120,7 +120,7 @@ namespace RiftSetup
         static void Shortcut(string lnk, string target, string icon, string workdir)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(lnk));
-            var t = Type.GetTypeFromProgID("WScript.Shell");
+            var t = Type.GetType("WScript.Shell, WScript") ?? Type.GetTypeFromProgID("WScript.Shell");
             object shell = Activator.CreateInstance(t);
             object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
             var s = sc.GetType();
