@@ -107,5 +107,16 @@ public class InstallerTests : IDisposable
         Assert.False(File.Exists(StartMenu) || File.Exists(Desktop) || Directory.Exists(RegistryKey));
         for (int i = 0; i < 50 && Directory.Exists(dir); i++) Thread.Sleep(100);
         Assert.False(Directory.Exists(dir));
+
+        // a folder shared with other files keeps them, and only them
+        string shared = Path.Combine(home, "Games");
+        Directory.CreateDirectory(Path.Combine(shared, "game"));
+        File.WriteAllText(Path.Combine(shared, "notes.txt"), "");
+        File.WriteAllText(Path.Combine(shared, "game", "save.dat"), "");
+        Assert.Equal(0, Run(Setup, "/SILENT \"/DIR=" + shared + "\""));
+        Assert.Equal(0, Run(Path.Combine(shared, "uninstall.exe"), "/SILENT"));
+        for (int i = 0; i < 50 && File.Exists(Path.Combine(shared, "uninstall.exe")); i++) Thread.Sleep(100);
+        Assert.Equal(new[] { "game", "game/save.dat", "notes.txt" },
+            Directory.GetFileSystemEntries(shared, "*", SearchOption.AllDirectories).Select(f => f.Substring(shared.Length + 1)).OrderBy(f => f));
     }
 }

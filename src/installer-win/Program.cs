@@ -144,15 +144,22 @@ namespace RiftSetup
                 try { if (File.Exists(d1)) File.Delete(d1); } catch { }
                 // реестр
                 try { Registry.CurrentUser.DeleteSubKey(RegKey, false); } catch { }
-                // удалить файлы в корне и папку game
-                foreach (var f in Directory.GetFiles(dir))
+                // удалить установленные файлы (по встроенному архиву) и опустевшие папки
+                using (var zip = new ZipArchive(Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")))
                 {
-                    if (f.Equals(Application.ExecutablePath, StringComparison.OrdinalIgnoreCase)) continue;
-                    try { File.Delete(f); } catch { }
+                    foreach (var e in zip.Entries)
+                    {
+                        string rel = e.FullName.Replace('/', Path.DirectorySeparatorChar);
+                        if (rel.Length == 0 || rel.Contains("..")) continue;
+                        string f = Path.Combine(dir, rel);
+                        if (f.Equals(Application.ExecutablePath, StringComparison.OrdinalIgnoreCase)) continue;
+                        try { File.Delete(f); File.Delete(f + ".old"); } catch { }
+                        for (string d = Path.GetDirectoryName(f); d.Length > dir.Length; d = Path.GetDirectoryName(d))
+                            try { Directory.Delete(d); } catch { break; }
+                    }
                 }
-                try { Directory.Delete(Path.Combine(dir, "game"), true); } catch { }
-                // папку целиком удалит cmd после паузы, вместе с uninstall.exe
-                var psi = new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak >nul & rd /s /q \"" + dir + "\"");
+                // uninstall.exe и опустевшую папку удалит cmd после паузы
+                var psi = new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak >nul & del /q \"" + Application.ExecutablePath + "\" & rd /q \"" + dir + "\"");
                 psi.WindowStyle = ProcessWindowStyle.Hidden; psi.CreateNoWindow = true;
                 Process.Start(psi);
                 if (!silent) MessageBox.Show("Последний квартал удалён с компьютера.", "Удаление", MessageBoxButtons.OK, MessageBoxIcon.Information);
