@@ -201,7 +201,7 @@ namespace RiftSetup
                     ForeColor = Color.FromArgb(233, 227, 211),
                     AutoSize = true, Location = new Point(21, 52)
                 };
-                Label lbl2 = new Label
+                Label pathLabel = new Label
                 {
                     Text = "Папка установки:",
                     ForeColor = Color.FromArgb(180, 175, 160),
@@ -236,7 +236,7 @@ namespace RiftSetup
                     ForeColor = Color.FromArgb(233, 227, 211), FlatStyle = FlatStyle.Flat, Size = new Size(120, 38), Location = new Point(238, 226)
                 };
                 cancel.FlatAppearance.BorderSize = 0;
-                Controls.AddRange(new Control[] { title, sub, lbl2, pathBox, cbDesktop, cbLaunch, install, cancel });
+                Controls.AddRange(new Control[] { title, sub, pathLabel, pathBox, cbDesktop, cbLaunch, install, cancel });
                 AcceptButton = install; CancelButton = cancel;
                 FormClosing += delegate { if (!done && DialogResult == DialogResult.Cancel) { } };
                 cancel.Click += delegate { Close(); };
