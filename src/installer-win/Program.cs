@@ -138,10 +138,10 @@ namespace RiftSetup
                 foreach (var p in Process.GetProcessesByName("Rift"))
                     try { p.Kill(); } catch { }
                 // ярлыки
-                string m1 = Path.Combine(StartMenuDir(), AppName + ".lnk");
-                try { if (File.Exists(m1)) File.Delete(m1); } catch { }
-                string d1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), AppName + ".lnk");
-                try { if (File.Exists(d1)) File.Delete(d1); } catch { }
+                string lnkMenu = Path.Combine(StartMenuDir(), AppName + ".lnk");
+                try { if (File.Exists(lnkMenu)) File.Delete(lnkMenu); } catch { }
+                string lnkDesktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), AppName + ".lnk");
+                try { if (File.Exists(lnkDesktop)) File.Delete(lnkDesktop); } catch { }
                 // реестр
                 try { Registry.CurrentUser.DeleteSubKey(RegKey, false); } catch { }
                 // удалить установленные файлы (по встроенному архиву) и опустевшие папки
